@@ -140,7 +140,7 @@ public class UIManager : MonoBehaviour
         else // Team
         {
             prefix = "[Team]";
-            messageText.color = (messageData.SenderTeam == Team.Attacker) ? Color.red : Color.cyan;
+            messageText.color = (messageData.SenderTeam == Team.Red) ? Color.red : Color.cyan;
         }
 
         messageText.text = $"{prefix} {messageData.SenderName}: {messageData.MessageContent}";
@@ -197,19 +197,19 @@ public class UIManager : MonoBehaviour
 
     private async void OnRefreshClicked()
     {
-        Debug.Log($"[UI] RefreshPlayerCards called. Rebuilding player cards. Player count: {LobbyManager.Instance.LobbyPlayers.Count}");
-        ClearPlayerCards();
-
-        foreach (var playerData in LobbyManager.Instance.LobbyPlayers)
+        foreach (var lobbyButton in lobbyButtonInstances)
         {
-            Transform parent = (playerData.Team == Team.Attacker) ? redTeamPanel : blueTeamPanel;
-            GameObject cardGO = Instantiate(playerCardPrefab, parent);
-            bool isHost = playerData.ClientId == NetworkManager.ServerClientId;
-            cardGO.GetComponent<PlayerCard>().UpdateDisplay(playerData, isHost);
-            playerCardInstances.Add(cardGO);
+            Destroy(lobbyButton);
         }
+        lobbyButtonInstances.Clear();
 
-        UpdateStartButtonState();
+        foreach (var lobby in await LobbyManager.Instance.GetFriendLobbies())
+        {
+            GameObject buttonGO = Instantiate(lobbyButtonPrefab, friendsLobbyListContent);
+            buttonGO.GetComponent<LobbyButton>().Initialize(lobby);
+            buttonGO.GetComponent<Button>().onClick.AddListener(async () => await OnFriendLobbyButtonClicked(lobby));
+            lobbyButtonInstances.Add(buttonGO);
+        }
     }
 
     public void ClearPlayerCards()
@@ -247,7 +247,7 @@ public class UIManager : MonoBehaviour
 
         foreach (var playerData in LobbyManager.Instance.LobbyPlayers)
         {
-            Transform parent = (playerData.Team == Team.Attacker) ? redTeamPanel : blueTeamPanel;
+            Transform parent = (playerData.Team == Team.Red) ? redTeamPanel : blueTeamPanel;
             GameObject cardGO = Instantiate(playerCardPrefab, parent);
 
             bool isHost = playerData.ClientId == NetworkManager.ServerClientId;
@@ -364,7 +364,7 @@ public class UIManager : MonoBehaviour
 
         foreach (var p in players)
         {
-            if (p.Team == Team.Attacker) attackerCount++;
+            if (p.Team == Team.Red) attackerCount++;
             else defenderCount++;
         }
 

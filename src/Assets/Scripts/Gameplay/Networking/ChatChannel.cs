@@ -1,0 +1,5 @@
+public enum ChatChannel
+{
+    Lobby,
+    Team
+}
