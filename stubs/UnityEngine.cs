@@ -182,13 +182,8 @@ namespace UnityEngine
         public static readonly List<(AudioClip clip, AudioMixerGroup group)> played = new List<(AudioClip, AudioMixerGroup)>();
         public AudioClip clip;
         public AudioMixerGroup outputAudioMixerGroup;
-        public bool isPlaying { get; private set; }
 
-        public void Play()
-        {
-            isPlaying = true;
-            played.Add((clip, outputAudioMixerGroup));
-        }
+        public void Play() => played.Add((clip, outputAudioMixerGroup));
     }
 
     public static class Application
