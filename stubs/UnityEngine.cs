@@ -157,7 +157,6 @@ namespace UnityEngine
         private byte[] data;
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { this.width = width; this.height = height; }
         public void LoadRawTextureData(byte[] data) => this.data = data;
-        public byte[] GetRawTextureData() => data;
         public void Apply() { }
     }
 
