@@ -162,7 +162,7 @@ playerCard:PlayerCard
                 case "show": break;
                 case "join":
                     if (network == null || !network.IsServer) { Console.WriteLine("Nobody hosts here."); break; }
-                    var response = network.ConnectClient(words.Length > 1 ? BitConverter.GetBytes(User(words[1]).Value) : null);
+                    var response = network.ConnectClient(words.Length > 1 ? Payload(User(words[1])) : null);
                     if (!response.Approved) Console.WriteLine($"Connection refused. {response.Reason}".Trim());
                     break;
                 case "leave": network.DisconnectClient(ClientOf(words[1])); break;
@@ -273,6 +273,9 @@ playerCard:PlayerCard
 
     private static string Who(SteamId id) => new Friend(id).Name ?? id.ToString();
 
+    // What a client sends: its Steam id, then its auth ticket.
+    private static byte[] Payload(SteamId user) => BitConverter.GetBytes(user.Value).Concat(SteamUser.TicketFor(user).Data).ToArray();
+
     // 20 ms of a 440 Hz tone, 16-bit mono PCM at 24 kHz.
     private static byte[] Tone() =>
         Enumerable.Range(0, 480).SelectMany(i => BitConverter.GetBytes((short)(8000 * Math.Sin(2 * Math.PI * 440 * i / 24000)))).ToArray();
@@ -298,7 +301,7 @@ playerCard:PlayerCard
 
         foreach (var packet in SteamNetworking.Sent) Console.WriteLine($"sent {packet.Data.Length} bytes to {Who(packet.SteamId)}");
         SteamNetworking.Sent.Clear();
-        foreach (var (clip, group) in AudioSource.played) Console.WriteLine($"played {clip.name}, {clip.samples} samples, on {group.name}");
+        foreach (var (clip, group, samples) in AudioSource.played) Console.WriteLine($"played {clip.name}, {samples} samples, on {group.name}");
         AudioSource.played.Clear();
     }
 

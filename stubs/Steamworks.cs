@@ -20,6 +20,9 @@ namespace Steamworks
     public enum Result { OK = 1 }
     public enum RoomEnter { Success = 1, DoesntExist = 2, Full = 4 }
     public enum P2PSend { Unreliable = 0, Reliable = 2 }
+    public enum BeginAuthResult { OK = 0, InvalidTicket = 1, DuplicateRequest = 2 }
+
+    public class AuthTicket { public byte[] Data; }
 
     public struct P2Packet
     {
@@ -43,6 +46,8 @@ namespace Steamworks
             SteamNetworking.incoming.Clear();
             SteamNetworking.Sent.Clear();
             SteamUser.VoiceRecord = false;
+            SteamUser.tickets.Clear();
+            SteamUser.sessions.Clear();
             SteamId = SteamFriends.AddUser(name, false);
             IsValid = true;
         }
@@ -160,6 +165,26 @@ namespace Steamworks
     {
         private static readonly List<byte> captured = new List<byte>();
         private static bool recording;
+        internal static readonly List<(byte[] data, ulong owner)> tickets = new List<(byte[], ulong)>();
+        internal static readonly HashSet<ulong> sessions = new HashSet<ulong>();
+
+        public static AuthTicket GetAuthSessionTicket() => TicketFor(SteamClient.SteamId);
+
+        // Outside world: Steam issues a user a ticket that proves who they are.
+        public static AuthTicket TicketFor(SteamId user)
+        {
+            var data = Guid.NewGuid().ToByteArray();
+            tickets.Add((data, user));
+            return new AuthTicket { Data = data };
+        }
+
+        public static BeginAuthResult BeginAuthSession(byte[] ticketData, SteamId steamid)
+        {
+            if (!tickets.Any(t => t.owner == steamid && t.data.SequenceEqual(ticketData))) return BeginAuthResult.InvalidTicket;
+            return sessions.Add(steamid) ? BeginAuthResult.OK : BeginAuthResult.DuplicateRequest;
+        }
+
+        public static void EndAuthSession(SteamId steamid) => sessions.Remove(steamid);
 
         public static bool VoiceRecord
         {

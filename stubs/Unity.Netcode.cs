@@ -44,6 +44,8 @@ namespace Unity.Netcode
     public class ClientRpcAttribute : Attribute { }
     public struct ServerRpcReceiveParams { public ulong SenderClientId; }
     public struct ServerRpcParams { public ServerRpcReceiveParams Receive; }
+    public struct ClientRpcSendParams { public IReadOnlyList<ulong> TargetClientIds; }
+    public struct ClientRpcParams { public ClientRpcSendParams Send; }
     public struct NetworkListEvent<T> { }
 
     public class NetworkList<T> : IEnumerable<T>

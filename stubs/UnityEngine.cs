@@ -162,27 +162,34 @@ namespace UnityEngine
 
     public class AudioClip : Object
     {
-        private float[] data;
-        public int samples => data.Length;
+        public delegate void PCMReaderCallback(float[] data);
+        internal PCMReaderCallback reader;
         public int frequency { get; private set; }
 
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, data = new float[lengthSamples * channels], frequency = frequency };
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(data, 0, this.data, offsetSamples, Math.Min(data.Length, this.data.Length - offsetSamples));
-            return true;
-        }
+        // Only streaming clips are made here: their samples come from the reader as they play.
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) =>
+            new AudioClip { name = name, frequency = frequency, reader = pcmreadercallback };
     }
 
     public class AudioSource : Component
     {
-        // Outside world: what has been played, for the example to show (there is no sound device).
-        public static readonly List<(AudioClip clip, AudioMixerGroup group)> played = new List<(AudioClip, AudioMixerGroup)>();
+        // Outside world: the sound played, 20 ms a frame, for the example to show (there is no sound device).
+        public static readonly List<(AudioClip clip, AudioMixerGroup group, int samples)> played = new List<(AudioClip, AudioMixerGroup, int)>();
         public AudioClip clip;
         public AudioMixerGroup outputAudioMixerGroup;
+        public bool loop;
+        private bool playing;
 
-        public void Play() => played.Add((clip, outputAudioMixerGroup));
+        public void Play() => playing = true;
+
+        // Stand-in only: the sound device plays the next 20 ms; silence is not kept.
+        internal void PlayFrame()
+        {
+            if (!playing || clip is null) return;
+            var buffer = new float[clip.frequency / 50];
+            clip.reader(buffer);
+            if (buffer.Any(sample => sample != 0)) played.Add((clip, outputAudioMixerGroup, buffer.Length));
+        }
     }
 
     public static class Application
@@ -247,6 +254,7 @@ namespace UnityEngine
         {
             StartDue();
             foreach (var behaviour in Behaviours()) if (behaviour.started && Alive(behaviour)) Send(behaviour, "Update");
+            foreach (var source in Active().SelectMany(go => go.components).OfType<AudioSource>().ToList()) source.PlayFrame();
             var due = coroutines.ToList();
             coroutines.Clear();
             foreach (var (owner, routine) in due) if (!owner.destroyed) Step(owner, routine);

@@ -58,10 +58,18 @@ public class ChatVoiceTests : GameTest
     public void VoiceFromAPlayerPlaysThroughTheVoiceGroupUntilTheirCardMutesThem()
     {
         Do("talk Bob");
-        var (clip, group) = AudioSource.played.Single();
+        var (clip, group, samples) = AudioSource.played.Single();
         Assert.Equal($"Voice_{SteamId("Bob")}", clip.name);
-        Assert.Equal(480, clip.samples);
+        Assert.Equal(480, samples);
         Assert.Same(SettingsManager.Instance.VoiceMixerGroup, group);
+
+        // Two packets in one frame play one after the other.
+        AudioSource.played.Clear();
+        var pcm = Enumerable.Repeat((byte)1, 960).ToArray();
+        SteamNetworking.Deliver(SteamId("Bob"), pcm);
+        SteamNetworking.Deliver(SteamId("Bob"), pcm);
+        Do("frame 3");
+        Assert.Equal(960, AudioSource.played.Sum(p => p.samples));
 
         AudioSource.played.Clear();
         Do($"click muteButton {CardOf("Bob")}", "talk Bob", "talk Carol");
@@ -71,7 +79,7 @@ public class ChatVoiceTests : GameTest
         AudioSource.played.Clear();
         Do($"click muteButton {CardOf("Bob")}", "talk Bob");
         Assert.Equal(Color.white, Get<Image>("muteButton", CardOf("Bob")).color);
-        Assert.Equal(new[] { $"Voice_{SteamId("Bob")}" }, AudioSource.played.Select(p => p.clip.name));
+        Assert.Same(clip, AudioSource.played.Single().clip);
     }
 
     private static ulong SteamId(string player) => LobbyManager.Instance.LobbyPlayers.First(p => p.SteamName.ToString() == player).SteamId;

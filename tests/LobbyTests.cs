@@ -75,6 +75,7 @@ public class LobbyTests : GameTest
         HostLobby();
         Assert.False(Get<Button>("startGameButton").interactable);
         Assert.Contains("Connection refused.", Do("join"));
+        Assert.False(NetworkManager.Singleton.ConnectClient(BitConverter.GetBytes(SteamFriends.AddUser("Eve", false).Value)).Approved);
 
         Do("join Bob", "join Carol", "join Dan");
         Assert.Equal(new[] { "Bob", "Dan" }, Children("redTeamPanel"));
@@ -110,6 +111,7 @@ public class LobbyTests : GameTest
         string code = LobbyManager.Instance.CurrentLobby.GetData("LobbyCode");
         Do("join Bob", "join Carol", "leave Bob");
         Assert.Equal(new[] { "Host", "Carol" }, Children("blueTeamPanel").Concat(Children("redTeamPanel")));
+        Assert.DoesNotContain("refused", Do("join Bob"));
 
         Do("click leaveLobbyButton");
         Assert.NotNull(Example.Find("findLobbyPanel"));

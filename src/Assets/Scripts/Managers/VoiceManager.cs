@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using Steamworks;
@@ -12,6 +13,7 @@ public class VoiceManager : MonoBehaviour
 
     // --- STATE ---
     private Dictionary<ulong, AudioSource> playerAudioSources = new Dictionary<ulong, AudioSource>();
+    private Dictionary<ulong, ConcurrentQueue<float>> playerVoiceBuffers = new Dictionary<ulong, ConcurrentQueue<float>>();
     private HashSet<ulong> mutedPlayers = new HashSet<ulong>();
 
     private void Awake()
@@ -60,10 +62,8 @@ public class VoiceManager : MonoBehaviour
             samples[i] = System.BitConverter.ToInt16(pcm, i * 2) / 32768f;
         }
 
-        AudioSource source = GetAudioSource(steamId);
-        source.clip = AudioClip.Create($"Voice_{steamId}", samples.Length, 1, VOICE_SAMPLE_RATE, false);
-        source.clip.SetData(samples, 0);
-        source.Play();
+        GetAudioSource(steamId);
+        foreach (float sample in samples) playerVoiceBuffers[steamId].Enqueue(sample);
     }
 
     private AudioSource GetAudioSource(ulong steamId)
@@ -72,6 +72,12 @@ public class VoiceManager : MonoBehaviour
         {
             source = gameObject.AddComponent<AudioSource>();
             source.outputAudioMixerGroup = SettingsManager.Instance.VoiceMixerGroup;
+            // One streaming clip per player plays their queued voice in order, and silence while none is queued.
+            var buffer = playerVoiceBuffers[steamId] = new ConcurrentQueue<float>();
+            source.clip = AudioClip.Create($"Voice_{steamId}", VOICE_SAMPLE_RATE, 1, VOICE_SAMPLE_RATE, true,
+                data => { for (int i = 0; i < data.Length; i++) data[i] = buffer.TryDequeue(out float sample) ? sample : 0f; });
+            source.loop = true;
+            source.Play();
             playerAudioSources[steamId] = source;
         }
         return source;

@@ -7,6 +7,7 @@ using Unity.Netcode;
 using System.Threading.Tasks;
 using System.Text;
 using System.Collections.Generic;
+using System.Linq;
 using System;
 
 public class LobbyManager : NetworkBehaviour
@@ -121,6 +122,12 @@ public class LobbyManager : NetworkBehaviour
                 return;
             }
             steamId = System.BitConverter.ToUInt64(data, 0);
+            // The rest of the payload is the client's Steam auth ticket, which proves that Steam id is theirs.
+            if (SteamUser.BeginAuthSession(data.Skip(sizeof(ulong)).ToArray(), steamId) != BeginAuthResult.OK)
+            {
+                response.Approved = false;
+                return;
+            }
         }
 
         clientIdToSteamId[request.ClientNetworkId] = steamId;
@@ -173,6 +180,7 @@ public class LobbyManager : NetworkBehaviour
         {
             Debug.Log("[Server] Clearing server state before shutdown.");
             LobbyPlayers.Clear();
+            foreach (var steamId in clientIdToSteamId.Values) SteamUser.EndAuthSession(steamId);
             clientIdToSteamId.Clear();
         }
 
@@ -234,6 +242,7 @@ public class LobbyManager : NetworkBehaviour
 
         if (clientIdToSteamId.ContainsKey(clientId))
         {
+            SteamUser.EndAuthSession(clientIdToSteamId[clientId]);
             clientIdToSteamId.Remove(clientId);
         }
 
@@ -337,7 +346,7 @@ public class LobbyManager : NetworkBehaviour
         CurrentLobby = lobby;
         if (!NetworkManager.IsHost && !NetworkManager.IsClient)
         {
-            networkManager.NetworkConfig.ConnectionData = System.BitConverter.GetBytes(SteamClient.SteamId);
+            networkManager.NetworkConfig.ConnectionData = System.BitConverter.GetBytes(SteamClient.SteamId).Concat(SteamUser.GetAuthSessionTicket().Data).ToArray();
             networkManager.GetComponent<FacepunchTransport>().targetSteamId = ulong.Parse(lobby.GetData(HostAddressKey));
             networkManager.StartClient();
         }
