@@ -359,16 +359,16 @@ public class UIManager : MonoBehaviour
             return;
         }
 
-        int attackerCount = 0;
-        int defenderCount = 0;
+        int redCount = 0;
+        int blueCount = 0;
 
         foreach (var p in players)
         {
-            if (p.Team == Team.Red) attackerCount++;
-            else defenderCount++;
+            if (p.Team == Team.Red) redCount++;
+            else blueCount++;
         }
 
-        if (attackerCount == 0 || defenderCount == 0)
+        if (redCount == 0 || blueCount == 0)
         {
             startGameButton.interactable = false;
             return;
