@@ -12,7 +12,6 @@ public class VoiceManager : MonoBehaviour
     private const int VOICE_SAMPLE_RATE = 24000;
 
     // --- STATE ---
-    private Dictionary<ulong, AudioSource> playerAudioSources = new Dictionary<ulong, AudioSource>();
     private Dictionary<ulong, ConcurrentQueue<float>> playerVoiceBuffers = new Dictionary<ulong, ConcurrentQueue<float>>();
     private HashSet<ulong> mutedPlayers = new HashSet<ulong>();
 
@@ -62,24 +61,23 @@ public class VoiceManager : MonoBehaviour
             samples[i] = System.BitConverter.ToInt16(pcm, i * 2) / 32768f;
         }
 
-        GetAudioSource(steamId);
-        foreach (float sample in samples) playerVoiceBuffers[steamId].Enqueue(sample);
+        ConcurrentQueue<float> buffer = GetVoiceBuffer(steamId);
+        foreach (float sample in samples) buffer.Enqueue(sample);
     }
 
-    private AudioSource GetAudioSource(ulong steamId)
+    private ConcurrentQueue<float> GetVoiceBuffer(ulong steamId)
     {
-        if (!playerAudioSources.TryGetValue(steamId, out AudioSource source))
+        if (!playerVoiceBuffers.TryGetValue(steamId, out ConcurrentQueue<float> buffer))
         {
-            source = gameObject.AddComponent<AudioSource>();
+            AudioSource source = gameObject.AddComponent<AudioSource>();
             source.outputAudioMixerGroup = SettingsManager.Instance.VoiceMixerGroup;
             // One streaming clip per player plays their queued voice in order, and silence while none is queued.
-            var buffer = playerVoiceBuffers[steamId] = new ConcurrentQueue<float>();
+            buffer = playerVoiceBuffers[steamId] = new ConcurrentQueue<float>();
             source.clip = AudioClip.Create($"Voice_{steamId}", VOICE_SAMPLE_RATE, 1, VOICE_SAMPLE_RATE, true,
                 data => { for (int i = 0; i < data.Length; i++) data[i] = buffer.TryDequeue(out float sample) ? sample : 0f; });
             source.loop = true;
             source.Play();
-            playerAudioSources[steamId] = source;
         }
-        return source;
+        return buffer;
     }
 }
